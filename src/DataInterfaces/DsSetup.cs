@@ -6,7 +6,6 @@ using System.Reflection;
 using System.Text;
 using FenviTec.Common.System.Reflection;
 using FenviTec.Publisher.Common.App;
-using FenviTec.Publisher.Data.DataEntities.Profiles;
 using FenviTec.Publisher.Data.Interfaces;
 using FenviTec.Publisher.Setup.Interfaces;
 
@@ -170,10 +169,9 @@ namespace FenviTec.Publisher.Setup.DataInterfaces
                 }
                 foreach (KeyValuePair<string, Type> pair in GetAppEntityFields(entity))
                 {
-                    // The type test checks that the type exists anywhere in the store's field
-                    // list, not under this key. A field is listed when its name is absent or its
-                    // type is used by no store field.
-                    if (!dsFields.ContainsKey(pair.Key) || !dsFields.ContainsValue(pair.Value))
+                    // A field is listed when its name is absent or the store's field of that name
+                    // has another type.
+                    if (!dsFields.ContainsKey(pair.Key) || dsFields[pair.Key] != pair.Value)
                     {
                         if (missingFieldsInDataStore.ContainsKey(entity))
                             missingFieldsInDataStore[entity].Add(pair.Key, pair.Value);
@@ -275,21 +273,19 @@ namespace FenviTec.Publisher.Setup.DataInterfaces
         {
             bool imported = false;
             SortedList parents = sourceDmBase.GetDataStoreEntityList(entitiesToImport);
-            string nsDataEntities = typeof (IDataEntities<>).Namespace;
+            string nsDataEntities = NamespaceName;
             foreach (DictionaryEntry pair in parents)
             {
-                // With a filter, both the parent and the child name must appear in it for the pair
-                // to be imported.
-                if (entitiesToImport == null || (entitiesToImport.Contains(pair.Key.ToString())
-                     && entitiesToImport.Contains(pair.Value.ToString())))
+                // With a filter, the parent's entity name must appear in it for the pair to be
+                // imported.
+                if (entitiesToImport == null || entitiesToImport.Contains(AppUtils.GetChildName(pair.Key.ToString())))
                 {
                     string parentTypeName = string.Format("{0}.{1}", nsDataEntities, pair.Key);
                     Type parentType;
                     // GetMember returns an array, never null, so this branch is always taken;
-                    // Type.GetType can then return null and the pair is skipped at the check
-                    // below.
+                    // GetType can then return null and the pair is skipped at the check below.
                     if (GetType().GetMember(parentTypeName) != null)
-                        parentType = Type.GetType(parentTypeName);
+                        parentType = _ass.GetType(parentTypeName);
                     else
                     {
                         _message.AppendFormat("Entity {0} cannot be found in namespace {1};", parentTypeName, GetType().Namespace);
@@ -301,15 +297,14 @@ namespace FenviTec.Publisher.Setup.DataInterfaces
                     string childTypeName = string.Format("{0}.{1}", nsDataEntities, pair.Value);
                     Type childType;
                     if (GetType().GetMember(childTypeName) != null)
-                        childType = Type.GetType(childTypeName);
+                        childType = _ass.GetType(childTypeName);
                     else
                     {
                         _message.AppendFormat("Entity {0} cannot be found in namespace {1};", childTypeName, GetType().Namespace);
                         break;
                     }
 
-                    // Type.GetType without an assembly name searches only the calling assembly and
-                    // mscorlib, so either type may be null here.
+                    // Either type is null here when the data assembly does not hold it.
                     if (parentType != null && childType != null)
                     {
                         Type type = typeof (Import<,>);
@@ -322,11 +317,10 @@ namespace FenviTec.Publisher.Setup.DataInterfaces
                         genericTypes[1] = childType;
 
                         Type genericType = type.MakeGenericType(genericTypes);
-                        var args = new object[2];
-                        // Both constructor arguments are passed as null.
+                        var args = new object[0];
                         var importer = (IImport)Activator.CreateInstance(genericType, args);
-                        _message.Append(importer.Message);
                         int cnt = importer.ImportEntity();
+                        _message.Append(importer.Message);
                         // An importer reporting zero records adds no message and does not set the
                         // result, so the method returns true only if at least one entity imported
                         // records.

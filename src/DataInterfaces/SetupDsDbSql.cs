@@ -108,9 +108,8 @@ WHERE object_id = OBJECT_ID(N'[dbo].[{0}]') AND type in (N'U'))
          var cmd = new StringBuilder();
          cmd.AppendFormat("SELECT [{0}] FROM sys.objects WHERE type in (N'U')", "name");
          var args = new List<Argument>();
-         // A null list returns every user table; an empty list adds "AND ()", which is not valid
-         // SQL.
-         if (entities != null)
+         // A null or empty list returns every user table.
+         if (entities != null && entities.Count > 0)
          {
             foreach (var arg in from entity in entities
                                 let arg = new Argument
@@ -142,9 +141,10 @@ WHERE object_id = OBJECT_ID(N'[dbo].[{0}]') AND type in (N'U'))
             {
                if (rdr["name"] != null)
                {
-                  // TrimStart removes any leading run of the characters 't', 'b' and 'l', not the
-                  // literal prefix, so "tblbook" becomes "ook".
-                  var itemName = rdr["name"].ToString().TrimStart("tbl".ToCharArray());
+                  // Only the literal prefix "tbl" is removed, so "tblbook" becomes "book".
+                  var itemName = rdr["name"].ToString();
+                  if (itemName.StartsWith("tbl"))
+                     itemName = itemName.Substring("tbl".Length);
                   var parentName = AppUtils.GetParentName(itemName);
                   var childName = AppUtils.GetChildObjectName(null, itemName);
 

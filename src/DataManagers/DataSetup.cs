@@ -4,8 +4,8 @@ using System.Collections.Generic;
 using System.Text;
 using FenviTec.Common.System.Reflection;
 using FenviTec.Publisher.Common.Keys;
-using FenviTec.Publisher.Common.Security;
 using FenviTec.Publisher.Data;
+using FenviTec.Publisher.Data.DataEntities;
 using FenviTec.Publisher.Setup.Configuration;
 using FenviTec.Publisher.Data.DataInterfaces;
 using FenviTec.Publisher.Data.DataManagers;
@@ -19,12 +19,11 @@ namespace FenviTec.Publisher.Setup.DataManagers
       #region Constructors
       public DataSetup()
       {
-         // The key is formatted with a "Config key" prefix when added, so the Contains check on
-         // the raw key never matches and duplicate missing keys would make Add throw.
+         // The key is formatted with a "Config key" prefix when added, and checked as added.
          _requiredRecordsErrors = new SortedList();
          foreach (var key in ConfigurationManagerHelper.MissingKeys)
          {
-            if (!_requiredRecordsErrors.Contains(key))
+            if (!_requiredRecordsErrors.Contains(string.Format("Config key {0}", key)))
             {
                _requiredRecordsErrors.Add(string.Format("Config key {0}", key), "Is null");
             }
@@ -86,9 +85,9 @@ namespace FenviTec.Publisher.Setup.DataManagers
                strBuilder.AppendFormat("{0}: {1};", de.Key, de.Value);
                strBuilder.AppendLine();
             }
-            // An empty list yields null rather than an empty string; Trim strips the trailing ';',
-            // though only after the line break, which remains.
-            return strBuilder.Length <= 0 ? null : strBuilder.ToString().Trim(';');
+            // An empty list yields null rather than an empty string; the last line break goes
+            // before Trim strips the trailing ';'.
+            return strBuilder.Length <= 0 ? null : strBuilder.ToString().TrimEnd().Trim(';');
          }
       }
       #endregion

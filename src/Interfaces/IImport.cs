@@ -1,0 +1,8 @@
+namespace FenviTec.Publisher.Setup.Interfaces
+{
+   public interface IImport
+   {
+      int ImportEntity();
+      string Message { get; }
+   }
+}
