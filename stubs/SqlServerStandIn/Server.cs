@@ -46,6 +46,7 @@ namespace SqlServerStandIn
       private static readonly byte[] Collation = { 0x09, 0x04, 0xD0, 0x00, 0x34 };
       private Stream _stream;
       private BinaryWriter _w;
+      private Table _identityInsert;
       private string _db = "master", _loginDb = "master";
 
       public static void Main(string[] args)
@@ -86,7 +87,10 @@ namespace SqlServerStandIn
                var output = new MemoryStream();
                _w = new BinaryWriter(output);
                if ((header[1] & 0x08) != 0)
+               {
                   _db = _loginDb;
+                  _identityInsert = null;
+               }
                if (header[0] == 0x12)
                   _w.Write(new byte[] { 0x01, 0x00, 0x06, 0x00, 0x01, 0xFF, 0x02 });
                else if (header[0] == 0x10)
@@ -216,7 +220,7 @@ namespace SqlServerStandIn
 
       private void Execute(string sql, Dictionary<string, object> args)
       {
-         var statements = Regex.Replace(sql, @"\bSET\s+\w+(\s+\w+)?\s+(ON|OFF)\s*;?", "", RegexOptions.IgnoreCase)
+         var statements = Regex.Replace(sql, @"\bSET\s+(FMTONLY|NO_BROWSETABLE)\s+(ON|OFF)\s*;?", "", RegexOptions.IgnoreCase)
             .Split(';').Select(s => s.Trim()).Where(s => s.Length > 0).ToList();
          if (statements.Count == 0)
             Done(0, 0);
@@ -307,6 +311,11 @@ namespace SqlServerStandIn
          }
          if ((m = Is(sql, @"^SELECT (?:TOP\s*\((\d+)\)\s*)?\* FROM (\w+)(?: WHERE (.*))?$")).Success)
             return Select(GetTable(db, m.Groups[2].Value), m.Groups[3], args, m.Groups[1].Success ? int.Parse(m.Groups[1].Value) : int.MaxValue);
+         if ((m = Is(sql, @"^SET IDENTITY_INSERT (\w+) (ON|OFF)$")).Success)
+         {
+            _identityInsert = m.Groups[2].Value.ToUpper() == "ON" ? GetTable(db, m.Groups[1].Value) : null;
+            return null;
+         }
          if ((m = Is(sql, @"^INSERT INTO (\w+) \((.*)\) VALUES \((.*)\)$")).Success)
          {
             var table = GetTable(db, m.Groups[1].Value);
@@ -320,6 +329,8 @@ namespace SqlServerStandIn
                row[index] = value == null ? null : table.Columns[index].Type == "nvarchar" ? Convert.ToString(value)
                   : table.Columns[index].Type == "bit" ? (object)Convert.ToBoolean(value) : Convert.ToInt32(value);
             }
+            if (row[0] != null && _identityInsert != table)
+               throw new StatementException(544, "Cannot insert explicit value for identity column in table '{0}' when IDENTITY_INSERT is set to OFF.", m.Groups[1].Value);
             row[0] = row[0] ?? table.NextId;
             table.NextId = Math.Max(table.NextId, (int)row[0] + 1);
             table.Rows.Add(row);
