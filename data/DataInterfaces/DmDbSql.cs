@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;
 using System.Linq;
+using System.Reflection;
 using FenviTec.Publisher.Data.Interfaces;
 
 namespace FenviTec.Publisher.Data.DataInterfaces
@@ -14,7 +15,7 @@ namespace FenviTec.Publisher.Data.DataInterfaces
       where TChild : IDataEntity
    {
       private static readonly string TableName = GetEntityDataStoreName(typeof(TParent).Name, null);
-      private static readonly List<System.Reflection.PropertyInfo> Fields =
+      private static readonly List<PropertyInfo> Fields =
          typeof(TChild).GetProperties().Where(p => !p.Name.EndsWith("Specified")).ToList();
 
       public TParent Select(List<Argument> filterExpressions)

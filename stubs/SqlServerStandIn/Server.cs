@@ -187,21 +187,29 @@ namespace SqlServerStandIn
             {
                var max = BitConverter.ToUInt16(msg, pos);
                pos += 7;
-               if (max == 0xFFFF && BitConverter.ToInt64(msg, (pos += 8) - 8) != -1)
+               if (max == 0xFFFF)
                {
-                  var sb = new StringBuilder();
-                  for (int n; (n = BitConverter.ToInt32(msg, pos)) != 0; pos += 4 + n)
-                     sb.Append(Text(msg, pos + 4, n));
-                  value = sb.ToString();
-                  pos += 4;
+                  var total = BitConverter.ToInt64(msg, pos);
+                  pos += 8;
+                  if (total != -1)
+                  {
+                     var sb = new StringBuilder();
+                     for (int n; (n = BitConverter.ToInt32(msg, pos)) != 0; pos += 4 + n)
+                        sb.Append(Text(msg, pos + 4, n));
+                     value = sb.ToString();
+                     pos += 4;
+                  }
                }
-               else if (max != 0xFFFF && BitConverter.ToUInt16(msg, pos) != 0xFFFF)
+               else
                {
-                  value = Text(msg, pos + 2, BitConverter.ToUInt16(msg, pos));
-                  pos += 2 + BitConverter.ToUInt16(msg, pos);
-               }
-               else if (max != 0xFFFF)
+                  var length = BitConverter.ToUInt16(msg, pos);
                   pos += 2;
+                  if (length != 0xFFFF)
+                  {
+                     value = Text(msg, pos, length);
+                     pos += length;
+                  }
+               }
             }
             else
             {
@@ -328,6 +336,8 @@ namespace SqlServerStandIn
                var value = GetArg(args, values[i]);
                row[index] = value == null ? null : table.Columns[index].Type == "nvarchar" ? Convert.ToString(value)
                   : table.Columns[index].Type == "bit" ? (object)Convert.ToBoolean(value) : Convert.ToInt32(value);
+               if (row[index] is string && ((string)row[index]).Length > table.Columns[index].Length)
+                  throw new StatementException(8152, "String or binary data would be truncated.");
             }
             if (row[0] != null && _identityInsert != table)
                throw new StatementException(544, "Cannot insert explicit value for identity column in table '{0}' when IDENTITY_INSERT is set to OFF.", m.Groups[1].Value);
