@@ -29,12 +29,14 @@ namespace FenviTec.Publisher.Data.DataInterfaces
          {
             if (rdr == null)
                return default(TParent);
+            // A field that the table lacks stays empty, as in the XML store.
+            var columns = Enumerable.Range(0, rdr.FieldCount).Select(rdr.GetName).ToList();
             while (rdr.Read())
             {
                var item = Activator.CreateInstance<TChild>();
                foreach (var field in Fields)
                {
-                  if (rdr[field.Name] != DBNull.Value)
+                  if (columns.Contains(field.Name) && rdr[field.Name] != DBNull.Value)
                      field.SetValue(item, rdr[field.Name], null);
                }
                items.Add(item);
