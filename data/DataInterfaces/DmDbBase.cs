@@ -72,11 +72,7 @@ namespace FenviTec.Publisher.Data.DataInterfaces
       {
          try
          {
-            DbConn.Open();
-            ChangeDataStore();
-            var cmd = new SqlCommand(sql, DbConn);
-            cmd.Parameters.AddRange(sqlParams);
-            return cmd.ExecuteNonQuery();
+            return OpenCommand(sql, sqlParams).ExecuteNonQuery();
          }
          catch (Exception ex)
          {
@@ -96,11 +92,7 @@ namespace FenviTec.Publisher.Data.DataInterfaces
       {
          try
          {
-            DbConn.Open();
-            ChangeDataStore();
-            var cmd = new SqlCommand(sql, DbConn);
-            cmd.Parameters.AddRange(sqlParams);
-            return cmd.ExecuteReader(CommandBehavior.CloseConnection);
+            return OpenCommand(sql, sqlParams).ExecuteReader(CommandBehavior.CloseConnection);
          }
          catch (Exception ex)
          {
@@ -108,6 +100,18 @@ namespace FenviTec.Publisher.Data.DataInterfaces
             DbConn.Close();
             return null;
          }
+      }
+
+      /// <summary>
+      /// Opens the connection on the data store and makes the command.
+      /// </summary>
+      private SqlCommand OpenCommand(string sql, SqlParameter[] sqlParams)
+      {
+         DbConn.Open();
+         ChangeDataStore();
+         var cmd = new SqlCommand(sql, DbConn);
+         cmd.Parameters.AddRange(sqlParams);
+         return cmd;
       }
 
       public SqlParameter[] GetSqlParams(List<Argument> args)
