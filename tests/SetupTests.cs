@@ -102,7 +102,7 @@ namespace FenviTec.Publisher.Setup.Tests
       }
 
       [Fact]
-      public void FieldOfAnotherTypeDoesNotMatch()
+      public void FieldOfAnotherTypeOrOfAnUnreadableEntityDoesNotMatch()
       {
          var setup = Use("DmXmlXPath");
          var store = new SetupDsXml();
@@ -111,6 +111,18 @@ namespace FenviTec.Publisher.Setup.Tests
          store.CreateFieldInDataStore("UserMessage", "UserMessageName", typeof(int));
          store.CreateFieldInDataStore("UserMessage", "TemplateFilename", typeof(string));
          Assert.Equal(new[] { "UserMessageName" }, setup.GetFieldsNotMatchDataStore(new List<string> { "UserMessage" })["UserMessage"].Keys);
+         File.WriteAllText(store.GetFileName("FormValidations"), "<FormValidations />");
+         var fields = setup.GetFieldsNotMatchDataStore(null);
+         Assert.Equal(new[] { "Message", "ValidationExpression" }, fields["FormValidation"].Keys);
+         Assert.Equal(new[] { "UserMessageName" }, fields["UserMessage"].Keys);
+      }
+
+      [Fact]
+      public void XmlEntityListTakesFilesOfOneNameAsOneParent()
+      {
+         var setup = Use("DmXmlXPath", true);
+         File.WriteAllText(Path.Combine(ConfigurationManager.AppSettings["DataStoreName"], "FormValidations.bak"), "");
+         Assert.Equal(Entities, setup.EntitiesInDataStore);
       }
 
       [Theory, InlineData("DmXmlXPath"), InlineData("DmDbSql")]

@@ -159,13 +159,13 @@ namespace FenviTec.Publisher.Setup.DataInterfaces
             foreach (string entity in applicationEntities)
             {
                 dsFields = _dsBase.GetDataStoreEntityFields(entity);
-                // The first entity whose fields cannot be read ends the whole scan, so entities
-                // after it are not checked and the partial result is returned.
+                // An entity whose fields cannot be read is noted, and all its application fields
+                // are listed as missing; the scan goes on with the next entity.
                 if (dsFields == null || dsFields.Count==0)
                 {
                     _message.AppendFormat("Cannot get data store entity fields for {0}. {1}", entity,
                                           _dsBase.Message);
-                    return missingFieldsInDataStore;
+                    dsFields = new SortedList<string, Type>();
                 }
                 foreach (KeyValuePair<string, Type> pair in GetAppEntityFields(entity))
                 {

@@ -181,15 +181,21 @@ WHERE object_id = OBJECT_ID(N'[dbo].[{0}]') AND type in (N'U'))
          // no rows.
          var select = string.Format("SELECT TOP(1) * FROM {0}", DmDbBase.GetEntityDataStoreName(null, entity));
          // The connection is opened by hand because ChangeDataStore runs against it before the
-         // adapter fills; the close is skipped if Fill throws.
+         // adapter fills; it is closed even if Fill throws.
          DbConn.Open();
          ChangeDataStore();
          var adapter = new SqlDataAdapter(select, DbConn)
          {
             MissingSchemaAction = MissingSchemaAction.AddWithKey
          };
-         adapter.Fill(ds);
-         DbConn.Close();
+         try
+         {
+            adapter.Fill(ds);
+         }
+         finally
+         {
+            DbConn.Close();
+         }
          foreach (DataColumn dc in ds.Tables[0].Columns)
          {
             ret.Add(dc.ColumnName, dc.DataType);

@@ -28,17 +28,16 @@ namespace FenviTec.Publisher.Setup.DataInterfaces
                 string child = AppUtils.GetChildObjectName(parent, null);
                 if (!string.IsNullOrEmpty(parent) && !string.IsNullOrEmpty(child))
                 {
-                    // A null or empty filter returns every parent found. SortedList.Add throws on
-                    // a duplicate key, so two files with the same name but different extensions
-                    // would fail here.
+                    // A null or empty filter returns every parent found. Files with the same name
+                    // but different extensions give one parent.
                     if (parents == null || parents.Count <= 0)
-                        parentList.Add(parent, child);
+                        parentList[parent] = child;
                     else
                     {
                         foreach (string ent in parents)
                         {
                             if (string.Equals(AppUtils.GetParentName(ent), parent))
-                                parentList.Add(parent, child);
+                                parentList[parent] = child;
                         }
                     }
                 }
