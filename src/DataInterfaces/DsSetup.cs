@@ -31,7 +31,7 @@ namespace FenviTec.Publisher.Setup.DataInterfaces
             // exact match of "DmDbSql", and any other or missing value falls back to XML.
             _dsBase = dsBase ?? (ConfigurationManager.AppSettings["DataManager"] == "DmDbSql"
                 ? (IDataStoreBase)new SetupDsDbSql()
-                : (IDataStoreBase)new SetupDsXml());
+                : new SetupDsXml());
             _ass = Assembly.Load(AssName);
             _message = new StringBuilder();
         }
@@ -273,14 +273,13 @@ namespace FenviTec.Publisher.Setup.DataInterfaces
         {
             bool imported = false;
             SortedList parents = sourceDmBase.GetDataStoreEntityList(entitiesToImport);
-            string nsDataEntities = NamespaceName;
             foreach (DictionaryEntry pair in parents)
             {
                 // With a filter, the parent's entity name must appear in it for the pair to be
                 // imported.
                 if (entitiesToImport == null || entitiesToImport.Contains(AppUtils.GetChildName(pair.Key.ToString())))
                 {
-                    string parentTypeName = string.Format("{0}.{1}", nsDataEntities, pair.Key);
+                    string parentTypeName = string.Format("{0}.{1}", NamespaceName, pair.Key);
                     Type parentType;
                     // GetMember returns an array, never null, so this branch is always taken;
                     // GetType can then return null and the pair is skipped at the check below.
@@ -294,7 +293,7 @@ namespace FenviTec.Publisher.Setup.DataInterfaces
                         break;
                     }
 
-                    string childTypeName = string.Format("{0}.{1}", nsDataEntities, pair.Value);
+                    string childTypeName = string.Format("{0}.{1}", NamespaceName, pair.Value);
                     Type childType;
                     if (GetType().GetMember(childTypeName) != null)
                         childType = _ass.GetType(childTypeName);
@@ -317,8 +316,7 @@ namespace FenviTec.Publisher.Setup.DataInterfaces
                         genericTypes[1] = childType;
 
                         Type genericType = type.MakeGenericType(genericTypes);
-                        var args = new object[0];
-                        var importer = (IImport)Activator.CreateInstance(genericType, args);
+                        var importer = (IImport)Activator.CreateInstance(genericType);
                         int cnt = importer.ImportEntity();
                         _message.Append(importer.Message);
                         // An importer reporting zero records adds no message and does not set the
@@ -326,7 +324,7 @@ namespace FenviTec.Publisher.Setup.DataInterfaces
                         // records.
                         if (cnt > 0)
                         {
-                            _message.AppendFormat("Imported entity {0}: {1} records;", pair.Key, cnt.ToString());
+                            _message.AppendFormat("Imported entity {0}: {1} records;", pair.Key, cnt);
                             imported = true;
                         }
                     }
