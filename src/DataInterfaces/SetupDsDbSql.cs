@@ -136,7 +136,6 @@ WHERE object_id = OBJECT_ID(N'[dbo].[{0}]') AND type in (N'U'))
          }
          try
          {
-            ret = new SortedList();
             while (rdr.Read())
             {
                if (rdr["name"] != null)
@@ -179,7 +178,7 @@ WHERE object_id = OBJECT_ID(N'[dbo].[{0}]') AND type in (N'U'))
          var ds = new DataSet();
          // TOP(1) with AddWithKey reads the schema; column types come back even when the table has
          // no rows.
-         var select = string.Format("SELECT TOP(1) * FROM {0}", DmDbBase.GetEntityDataStoreName(null, entity));
+         var select = string.Format("SELECT TOP(1) * FROM {0}", GetEntityDataStoreName(null, entity));
          // The connection is opened by hand because ChangeDataStore runs against it before the
          // adapter fills; it is closed even if Fill throws.
          DbConn.Open();
